@@ -100,6 +100,15 @@ namespace EldaTix.Core.Expression
                 else
                     stack.Push(String.Compare(v0.ToString(),v1.ToString(),StringComparison.OrdinalIgnoreCase) >= 0 ? 1.0 : 0.0);
             }},
+            new Operation() {Name="=!", Priority=2, OperationType=OperationType.Dyadic, Action=stack =>
+            {
+                var v1 = stack.Pop();
+                var v0 = stack.Pop();
+                if( v1 is double && v0 is double)
+                    stack.Push((double)v0 != (double)v1 ? 1.0 : 0.0);
+                else
+                    stack.Push(String.Compare(v0.ToString(),v1.ToString(),StringComparison.OrdinalIgnoreCase) != 0 ? 1.0 : 0.0);
+            }},
             new Operation() {Name="=",  Priority=2, OperationType=OperationType.Dyadic, Action=stack =>
             {
                 var v1 = stack.Pop();
@@ -119,15 +128,6 @@ namespace EldaTix.Core.Expression
                     stack.Push(String.Compare(v0.ToString(),v1.ToString(),StringComparison.OrdinalIgnoreCase) == 0 ? 1.0 : 0.0);
             }},
             new Operation() {Name="!=", Priority=2, OperationType=OperationType.Dyadic, Action=stack =>
-            {
-                var v1 = stack.Pop();
-                var v0 = stack.Pop();
-                if( v1 is double && v0 is double)
-                    stack.Push((double)v0 != (double)v1 ? 1.0 : 0.0);
-                else
-                    stack.Push(String.Compare(v0.ToString(),v1.ToString(),StringComparison.OrdinalIgnoreCase) != 0 ? 1.0 : 0.0);
-            }},
-            new Operation() {Name="=!", Priority=2, OperationType=OperationType.Dyadic, Action=stack =>
             {
                 var v1 = stack.Pop();
                 var v0 = stack.Pop();
@@ -193,11 +193,11 @@ namespace EldaTix.Core.Expression
                 stack.Push(Math.Pow((double)stack.Pop(), v1));
             }},
             new Operation() {Name="#",   Priority=5, IsCommutative=false, OperationType=OperationType.Dyadic, Action=stack => {
-                // In "n # s", the top of the stack is the count n and below it is the side count
-                // s. The count is truncated towards zero. A non-positive count or side count gives
+                // In "n # s", the top of the stack is the side count s and below it is the count
+                // n. The count is truncated towards zero. A non-positive count or side count gives
                 // 0.
-                double activeProb = (double)stack.Pop();
                 double noSides = (double)stack.Pop();
+                double activeProb = (double)stack.Pop();
                 if (activeProb <= 0 || noSides <= 0)
                 {
                     stack.Push(0.0);
@@ -209,10 +209,10 @@ namespace EldaTix.Core.Expression
                     {
                         _random = new Random();
                     }
-                    // Each pass adds one draw, so "3 # 6" sums three separate draws.
+                    // Each pass adds one draw from 1 to s, so "3 # 6" sums three separate draws.
                     for (int count = (int)activeProb; count > 0; count--)
                     {
-                        result += _random.Next(1, (int)noSides);
+                        result += _random.Next(1, (int)noSides + 1);
                     }
                     stack.Push(result);
                 }
@@ -258,7 +258,7 @@ namespace EldaTix.Core.Expression
                 {
                     _random = new Random();
                 }
-                stack.Push((double)_random.Next(1, (int)upperLimit));
+                stack.Push((double)_random.Next(1, (int)upperLimit + 1));
             }},
 
             new Operation() {Name="atan2",  Arguments=2, OperationType=OperationType.Function, Action=stack => {
@@ -677,6 +677,7 @@ namespace EldaTix.Core.Expression
                     do
                     {
                         arity++;
+                        Skip();
                         ParseDyadic(1);
                         Skip();
                     } while (Check(_culture.TextInfo.ListSeparator));
