@@ -569,10 +569,10 @@ namespace EldaTix.Core.Expression
                 }
                 if( num.Length == 0)
                     throw new ArithmeticException("No hexadecimal characters after \"$\".");
-                // The digits are kept as the name so that Regenerate writes the hex form back.
+                // The "$" and digits are kept as the name so that Regenerate writes the hex form back.
                 // Convert.ToInt32 throws OverflowException past eight digits. Eight-digit values
                 // above 7FFFFFFF come out negative.
-                _list.Add(new OperationValue(num, (double)Convert.ToInt32(num, 16)));
+                _list.Add(new OperationValue("$" + num, (double)Convert.ToInt32(num, 16)));
             }
             else if (_expression[_parsePoint] == '\'')
             {
@@ -587,7 +587,7 @@ namespace EldaTix.Core.Expression
                     if (p < 0)
                         throw new ArithmeticException("Mismatched '...'.");
                     str = _expression.Substring(_parsePoint, p - _parsePoint);
-                    _list.Add(new OperationValue(str, str));
+                    _list.Add(new OperationValue("'" + str + "'", str));
                     _parsePoint = p + 1;
                 }
                 else
@@ -604,7 +604,7 @@ namespace EldaTix.Core.Expression
                     if (p < 0)
                         throw new ArithmeticException("Mismatched \"...\".");
                     str = _expression.Substring(_parsePoint, p - _parsePoint);
-                    _list.Add(new OperationValue(str, str));
+                    _list.Add(new OperationValue("\"" + str + "\"", str));
                     _parsePoint = p + 1;
                 }
                 else
@@ -824,18 +824,21 @@ namespace EldaTix.Core.Expression
                 case OperationType.Dyadic:
                     // The right operand is read first because it sits nearer the end of the
                     // postfix list.
-                    string v1 = Regenerate(list, ref start, operation.Priority);
+                    // Operators of one priority are read left to right, so a right operand of the
+                    // same priority stood in brackets and keeps them: "8 - (3 - 2)" stays as it is,
+                    // while "(8 - 3) - 2" comes back as "8 - 3 - 2".
+                    string v1 = Regenerate(list, ref start, operation.Priority + 0.5);
                     string v0 = Regenerate(list, ref start, operation.Priority);
                     string s = v0 + " " + operation.Name + " " + v1;
-                    // Brackets are added only when the child's priority is lower than the
-                    // parent's. Equal priority gets none, so "8 - (3 - 2)" is rebuilt as "8 - 3 -
-                    // 2", which has a different meaning.
+                    // Brackets are added when the child's priority is lower than the parent's.
                     if( operation.Priority < parentPriority) s = "(" + s + ")";
                     return s;
 
                 case OperationType.Function:
+                    // A caller's name that is not all letters and digits is read back in brackets.
+                    string name = operation is OperationUser && !Array.TrueForAll(operation.Name.ToCharArray(), Char.IsLetterOrDigit) ? "[" + operation.Name + "]" : operation.Name;
                     if (operation.Arguments == 0)
-                        return operation.Name;
+                        return name;
                     s = "";
                     // Arguments are produced last-to-first and prepended, so they read in source
                     // order. With 3 arguments: "c)", then "b, c)", then "a, b, c)".
@@ -847,7 +850,7 @@ namespace EldaTix.Core.Expression
                             s = _culture.TextInfo.ListSeparator + " " + s;
                         s = Regenerate(list, ref start, 0) + s;
                     }
-                    return operation.Name + "(" + s;
+                    return name + "(" + s;
 
                 default:
                     throw new InvalidOperationException();
