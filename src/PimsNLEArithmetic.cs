@@ -105,7 +105,7 @@ namespace EldaTix.Core.Expression
             catch (Exception ex)
             {
                 if (ex is ParseException)
-                    errormsg = ex.Message + " " + ex?.InnerException.Message;
+                    errormsg = ex.Message + (ex.InnerException == null ? "" : " " + ex.InnerException.Message);
                 else
                     errormsg = "Invalid expression";
                 args = new string[0];
@@ -144,7 +144,7 @@ namespace EldaTix.Core.Expression
                 dict.Add(argNames[i], argValues[i]);
             }
 
-            PimsPropertyArithmetic v = new PimsPropertyArithmetic();
+            PimsNLEArithmetic v = new PimsNLEArithmetic();
             dict.Connect(v);
             v.Set(expression);
             return v.EvaluateDouble();
