@@ -42,12 +42,11 @@ namespace EldaTix.Core.Expression
             var ret = new StringBuilder(expression.Length + 10);
             foreach (Match m in Regex.Matches(expression, re))
             {
-                // The second test skips a token if it appears anywhere inside a bracket pair in
-                // the expression, not only at this position.
+                // The second test skips a token whose own place lies inside a bracket pair.
                 if (Regex.Match(m.Value, "[%_\\$]", RegexOptions.CultureInvariant).Success
-                    && !Regex.Match(expression, @"\[[^\[]*" + m.Value + @"[^\]]*\]").Success)
+                    && expression.LastIndexOf('[', m.Index) <= expression.LastIndexOf(']', m.Index))
                 {
-                    // For example, "x_1a+5" becomes "[x_1a]+5", while "a_b" stays as it is because
+                    // For example, "x_1a+5" becomes "[x_1a]+5", while "x_" stays as it is because
                     // it is shorter than three characters.
                     ret.Append(expression.Substring(lastindex, m.Index - lastindex)).Append('[').Append(m.Value).Append(']');
                     lastindex = m.Index + m.Value.Length;
