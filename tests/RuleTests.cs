@@ -9,22 +9,6 @@ namespace EldaTix.Core.Expression.Tests
     /// </summary>
     public class RuleTests
     {
-        private static string Evaluate(string expression)
-        {
-            var arithmetic = new Arithmetic();
-            arithmetic.Set(expression);
-            return arithmetic.EvaluateString();
-        }
-
-        private static Arithmetic WithCallerFunction()
-        {
-            return new Arithmetic
-            {
-                OnCheck = args => new ArithCheckResult { IsOk = args.Name == "f" && args.ParameterCount == 2 },
-                OnValue = args => new ArithEvalResult { IsOk = true, Value = (double)args.Parameters[0] - (double)args.Parameters[1] }
-            };
-        }
-
         [Theory]
         [InlineData("1 + 2 * 3", "7")]
         [InlineData("8 - 3 - 2", "3")]
@@ -33,12 +17,6 @@ namespace EldaTix.Core.Expression.Tests
         [InlineData("1 + 2 < 4 & 0 | 1", "1")]
         [InlineData("sqrt 4 + 5", "7")]
         [InlineData("abs -3 * 2", "6")]
-        public void Operators_BindByPriority_AndLeftToRight(string expression, string expected)
-        {
-            Assert.Equal(expected, Evaluate(expression));
-        }
-
-        [Theory]
         [InlineData("-7 mod 3", "2")]
         [InlineData("7 % -3", "-2")]
         [InlineData("'abc' = 'ABC'", "1")]
@@ -46,9 +24,11 @@ namespace EldaTix.Core.Expression.Tests
         [InlineData("'a' + 1", "a1")]
         [InlineData("if(0, 'yes', 'no')", "no")]
         [InlineData("1 =! 2", "1")]
-        public void Operators_FollowTheirRules(string expression, string expected)
+        public void Operators_BindByPriority_LeftToRight_AndFollowTheirRules(string expression, string expected)
         {
-            Assert.Equal(expected, Evaluate(expression));
+            var arithmetic = new Arithmetic();
+            arithmetic.Set(expression);
+            Assert.Equal(expected, arithmetic.EvaluateString());
         }
 
         [Fact]
@@ -107,7 +87,11 @@ namespace EldaTix.Core.Expression.Tests
         [InlineData("f({first} 10 , 3)")]
         public void CallerFunction_TakesSpaceAndCommentsAroundItsArguments(string expression)
         {
-            var arithmetic = WithCallerFunction();
+            var arithmetic = new Arithmetic
+            {
+                OnCheck = args => new ArithCheckResult { IsOk = args.Name == "f" && args.ParameterCount == 2 },
+                OnValue = args => new ArithEvalResult { IsOk = true, Value = (double)args.Parameters[0] - (double)args.Parameters[1] }
+            };
             arithmetic.Set(expression);
             Assert.Equal(7.0, arithmetic.Evaluate());
         }
