@@ -11,7 +11,7 @@ namespace EldaTix.Core.Expression.Example
     {
         private static int Main(string[] args)
         {
-            if (args.Length == 0)
+            if (args.Length == 0 || Array.FindIndex(args, 1, arg => arg.IndexOf('=') < 0) >= 0)
             {
                 Console.Error.WriteLine("usage: Example \"EXPRESSION\" [NAME=VALUE ...]");
                 return 1;

@@ -336,7 +336,7 @@ namespace EldaTix.Core.Expression
             _expression = expression;
             _length = _expression.Length;
             _parsePoint = 0;
-            // Leading whitespace and comments are skipped first, so that ParseDyadic's end-of-text
+            // Leading whitespace and comments are skipped first, so that ParseTerms' end-of-text
             // check sees real content.
             Skip();
             ParseDyadic(1);
@@ -345,9 +345,6 @@ namespace EldaTix.Core.Expression
 
         void ParseDyadic(int level)
         {
-            // This fires for empty input and for an operator with nothing after it, such as "1 +".
-            if (_parsePoint >= _length)
-                throw new ArithmeticException("Attempt to read beyond end of expression.");
             // Levels run from 1 up to the highest dyadic priority. Past that, parsing drops to
             // monadic operators, so a higher priority always binds tighter: "1 + 2 * 3" becomes 1
             // 2 3 * +.
@@ -545,6 +542,10 @@ namespace EldaTix.Core.Expression
 
         void ParseTerms()
         {
+            // This fires for empty input and for an operator or function with nothing after it,
+            // such as "1 +", "1 + -" or "sin".
+            if (_parsePoint >= _length)
+                throw new ArithmeticException("Attempt to read beyond end of expression.");
             // A bracketed group restarts at level 1, so it binds as a single term inside any
             // operator.
             if (_expression[_parsePoint] == '(')

@@ -58,6 +58,8 @@ namespace EldaTix.Core.Expression.Tests
         [InlineData("'abc", 1, "'")]
         [InlineData("$g", 1, "$")]
         [InlineData("1 + x", 5, "1 + x")]
+        [InlineData("1 + -", 5, "1 + -")]
+        [InlineData("sin", 3, "sin")]
         public void ParseErrors_TellTheirLocation(string expression, int location, string unusedFrom)
         {
             var arithmetic = new Arithmetic();
