@@ -285,10 +285,11 @@ namespace EldaTix.Core.Expression
     public void Set(CultureInfo culture, string expression)
     {
       // The fields are written before parsing, so a parse failure leaves the new expression, and
-      // its culture, in place while _parsed still holds the previous compiled form.
+      // its culture, in place with no compiled form, as before the first Set.
       this._expression = expression;
       this._unused = this._expression;
       this._culture = culture;
+      this._parsed = null;
 
       // The current OnCheck and OnValue are captured here; assigning the callbacks after Set has
       // no effect until Set is called again.
@@ -355,8 +356,8 @@ namespace EldaTix.Core.Expression
     /// <returns>null if Set has not been called yet.</returns>
     public string Get(CultureInfo culture)
     {
-      // A set but empty expression also returns null here.
-      if (String.IsNullOrEmpty(_expression))
+      // A set but empty expression, or one that failed to parse, also returns null here.
+      if (String.IsNullOrEmpty(_expression) || _parsed == null)
         return null;
 
       // This passes _callbackData where Set passes the evaluator itself; the regenerated text uses

@@ -149,7 +149,11 @@ namespace EldaTix.Core.Expression
             new Operation() {Name="~=", Priority=2, OperationType=OperationType.Dyadic, Action=null},
             new Operation() {Name="~~", Priority=2, OperationType=OperationType.Dyadic, Action=null},
 
-            new Operation() {Name="+-", Priority=3, IsCommutative=false, OperationType=OperationType.Dyadic, Action=null},
+            new Operation() {Name="+-", Priority=3, IsCommutative=false, OperationType=OperationType.Dyadic, Action=stack => {
+                // "1+-2" reads as this one operator, so it subtracts, as 1 + -2 does.
+                double v1 = (double)stack.Pop();
+                stack.Push((double)stack.Pop() - v1);
+            }},
             new Operation() {Name="+",  Priority=3, OperationType=OperationType.Dyadic, Action=stack =>
             {
                 var v1 = stack.Pop();
@@ -219,7 +223,7 @@ namespace EldaTix.Core.Expression
             }}
         };
         static Operation[] _monadic = new Operation[] {
-            new Operation() {Name="+-", Priority=3, IsCommutative=false, OperationType=OperationType.Monadic, Action=null},
+            new Operation() {Name="+-", Priority=3, IsCommutative=false, OperationType=OperationType.Monadic, Action=stack => stack.Push(-(double)stack.Pop())},
             new Operation() {Name="+",  Priority=3, OperationType=OperationType.Monadic, Action=stack => {}},
             new Operation() {Name="-",  Priority=3, OperationType=OperationType.Monadic, Action=stack => stack.Push(-(double)stack.Pop())},
         };

@@ -11,6 +11,7 @@ namespace EldaTix.Core.Expression.Tests
     {
         [Theory]
         [InlineData("2 + 3 * 4 - 10 / 5", "12")]
+        [InlineData("1+-2 * +-1", "3")]
         [InlineData("2 ** 3 + 2 ^ 2 + 7 mod 4 + 7 % 4", "18")]
         [InlineData("(1 < 2) + (2 <= 2) + (3 > 4) + (3 >= 4) + (1 = 1) + (1 == 2) + (1 != 2) + (1 <> 1)", "4")]
         [InlineData("(1 =< 2) + (2 => 3) + (1 & 0) + (1 | 0)", "2")]
