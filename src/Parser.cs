@@ -201,8 +201,8 @@ namespace EldaTix.Core.Expression
                 // n. The count is truncated towards zero. A non-positive count or side count gives
                 // 0.
                 double noSides = (double)stack.Pop();
-                double activeProb = (double)stack.Pop();
-                if (activeProb <= 0 || noSides <= 0)
+                double noDice = (double)stack.Pop();
+                if (noDice <= 0 || noSides <= 0)
                 {
                     stack.Push(0.0);
                 }
@@ -214,7 +214,7 @@ namespace EldaTix.Core.Expression
                         _random = new Random();
                     }
                     // Each pass adds one draw from 1 to s, so "3 # 6" sums three separate draws.
-                    for (int count = (int)activeProb; count > 0; count--)
+                    for (int count = (int)noDice; count > 0; count--)
                     {
                         result += _random.Next(1, (int)noSides + 1);
                     }
@@ -577,7 +577,7 @@ namespace EldaTix.Core.Expression
                 // The "$" and digits are kept as the name so that Regenerate writes the hex form back.
                 // Convert.ToInt32 throws OverflowException past eight digits. Eight-digit values
                 // above 7FFFFFFF come out negative.
-                _list.Add(new OperationValue("$" + num, (double)Convert.ToInt32(num, 16)));
+                _list.Add(new OperationValue("$" + num, Convert.ToInt32(num, 16)));
             }
             else if (_expression[_parsePoint] == '\'')
             {
@@ -652,24 +652,24 @@ namespace EldaTix.Core.Expression
         }
         void ParseUser()
         {
-            string var = "";
+            string name = "";
             if (Check('['))
             {
                 // Bracketed names may contain spaces and symbols. Everything up to the first "]"
                 // is taken literally as the name.
                 int end = _expression.IndexOf(']', _parsePoint);
                 if (end <= 0) throw new ArithmeticException("Mismatched ].");
-                var = _expression.Substring(_parsePoint, end - _parsePoint);
+                name = _expression.Substring(_parsePoint, end - _parsePoint);
                 _parsePoint = end + 1;
             }
             else
             {
                 int end = _parsePoint;
                 while (end < _length && Char.IsLetterOrDigit(_expression, end)) end++;
-                var = _expression.Substring(_parsePoint, end - _parsePoint);
+                name = _expression.Substring(_parsePoint, end - _parsePoint);
                 _parsePoint = end;
             }
-            if (var.Length > 0)
+            if (name.Length > 0)
             {
                 Skip();
                 int arity = 0;
@@ -689,7 +689,7 @@ namespace EldaTix.Core.Expression
                     if( !Check(')') )
                         throw new ArithmeticException("Mismatched function bracket ).");
                 }
-                FindPar(var,arity);
+                FindPar(name,arity);
                 return;
             }
             throw new ArithmeticException("Can't process term in expression.");
