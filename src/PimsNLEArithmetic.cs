@@ -15,12 +15,12 @@ namespace EldaTix.Core.Expression
     {
         private string _rawexpression;
 
-        public void Set(string expression)
+        public new void Set(string expression)
         {
             Set(CultureInfo.InvariantCulture, expression);
         }
 
-        public void Set(CultureInfo culture, string expression)
+        public new void Set(CultureInfo culture, string expression)
         {
             // Stored before rewriting, so Get returns the caller's text, not the bracketed form.
             _rawexpression = expression;
@@ -49,7 +49,7 @@ namespace EldaTix.Core.Expression
             base.Set(culture, expression);
         }
 
-        public string Get()
+        public new string Get()
         {
             return _rawexpression;
         }
@@ -91,11 +91,11 @@ namespace EldaTix.Core.Expression
                     rhsVariables.Add(_args.Name);
                 return result;
             };
-            string[] pncvar;
-            if (!CheckInvalidCharacters(expression, out pncvar))
+            string[] invalidCharacters;
+            if (!CheckInvalidCharacters(expression, out invalidCharacters))
             {
                 args = new string[0];
-                errormsg = "Invalid character(s) found: " + string.Join(" , ", pncvar);
+                errormsg = "Invalid character(s) found: " + string.Join(" , ", invalidCharacters);
                 return false;
             }
             try

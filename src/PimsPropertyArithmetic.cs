@@ -10,7 +10,7 @@ namespace EldaTix.Core.Expression
     {
         private string _rawexpression;
 
-        public void Set(string expression)
+        public new void Set(string expression)
         {
             Set(CultureInfo.InvariantCulture, expression);
         }
@@ -19,7 +19,7 @@ namespace EldaTix.Core.Expression
         /// Rewrites marked and special-character names into bracketed form before parsing. Only
         /// names of three or more characters are bracketed.
         /// </summary>
-        public void Set(CultureInfo culture, string expression)
+        public new void Set(CultureInfo culture, string expression)
         {
             // Stored before rewriting, so Get returns the caller's text.
             _rawexpression = expression;
@@ -62,7 +62,7 @@ namespace EldaTix.Core.Expression
             base.Set(culture, expression);
         }
 
-        public string Get()
+        public new string Get()
         {
             return _rawexpression;
         }
